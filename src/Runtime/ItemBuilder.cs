@@ -164,7 +164,7 @@ internal static class ItemBuilder
     }
 
     // Puts the OBJ part with a fresh material on each mesh node of the template.
-    private static (Mesh, Material) ReplaceMeshes(GameObject root, ItemSpec spec, Material? baseMaterial)
+    internal static (Mesh, Material) ReplaceMeshes(GameObject root, ItemSpec spec, Material? baseMaterial)
     {
         var meshes = ValuableBuilder.LoadMeshes(spec.Folder + "/" + spec.ObjFile, spec.Part.Part == "*");
         if (!meshes.TryGetValue(spec.Part.Part, out var mesh))
@@ -209,7 +209,7 @@ internal static class ItemBuilder
         return (mesh, material);
     }
 
-    private static void ApplyTuning(ItemSpec spec, GameObject root)
+    internal static void ApplyTuning(ItemSpec spec, GameObject root)
     {
         if (spec.RigidbodyMass >= 0f)
         {

@@ -587,6 +587,12 @@ internal static class ValuableBuilder
     }
 }
 
+internal enum ColliderKind
+{
+    Box,
+    Capsule,
+}
+
 /// <summary>Shape and placement of one valuable collider.</summary>
 internal sealed class ColliderSpec
 {
