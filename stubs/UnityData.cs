@@ -127,13 +127,11 @@ namespace UnityEngine
     public sealed class Material : Object
     {
         private readonly Dictionary<string, object?> _values;
-        private readonly HashSet<string> _keywords;
 
         public Material(Shader shader)
         {
             this.shader = shader;
             _values = new Dictionary<string, object?>();
-            _keywords = new HashSet<string>();
         }
 
         public Material(Material source)
@@ -141,7 +139,6 @@ namespace UnityEngine
             shader = source.shader;
             name = source.name;
             _values = new Dictionary<string, object?>(source._values);
-            _keywords = new HashSet<string>(source._keywords);
         }
 
         public Shader shader { get; }
@@ -150,21 +147,21 @@ namespace UnityEngine
 
         public bool HasProperty(string property) => shader != null && shader.Has(property);
         public void SetFloat(string property, float value) => _values[property] = value;
-        public float GetFloat(string property) => _values.GetValueOrDefault(property) is float f ? f : 0f;
         public void SetColor(string property, Color value) => _values[property] = value;
         public Color GetColor(string property) => _values.GetValueOrDefault(property) is Color c ? c : default;
-        public void SetVector(string property, Vector4 value) => _values[property] = value;
-        public Vector4 GetVector(string property) => _values.GetValueOrDefault(property) switch
+        // Only colours are ever set, so a vector reads back as one.
+        public Vector4 GetVector(string property)
         {
-            Vector4 v => v,
-            Color c => new Vector4(c.r, c.g, c.b, c.a),
-            _ => default,
-        };
+            var c = GetColor(property);
+            return new Vector4(c.r, c.g, c.b, c.a);
+        }
         public void SetTexture(string property, Texture? value) => _values[property] = value;
         public Texture? GetTexture(string property) => _values.GetValueOrDefault(property) as Texture;
-        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
+
+        // Nothing enables a keyword in the stand-in, so there is none to turn off.
+        public void DisableKeyword(string keyword)
+        {
+        }
     }
 
     public enum TextureFormat { RGBA32 = 4 }
@@ -185,19 +182,16 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat textureFormat = TextureFormat.RGBA32, bool mipChain = true, bool linear = false)
         {
-            (this.width, this.height, format, this.linear) = (width, height, textureFormat, linear);
+            (this.width, this.height) = (width, height);
             _pixels = new Color[width * height];
         }
 
-        public TextureFormat format { get; }
-        public bool linear { get; }
-        public bool isReadable { get; private set; } = true;
-
         public void SetPixels(Color[] colors) => _pixels = colors.ToArray();
 
-        public Color[] GetPixels() => isReadable ? _pixels.ToArray() : throw new InvalidOperationException($"Texture '{name}' is not readable.");
-
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) => isReadable &= !makeNoLongerReadable;
+        // No GPU to upload the pixels to.
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
+        {
+        }
 
         internal void Load(int newWidth, int newHeight, Color[] pixels) => (width, height, _pixels) = (newWidth, newHeight, pixels);
     }
@@ -245,7 +239,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => (float)samples / frequency;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) => new()
         {
@@ -259,12 +252,6 @@ namespace UnityEngine
         public bool SetData(float[] data, int offsetSamples)
         {
             Array.Copy(data, 0, _data, offsetSamples * channels, Math.Min(data.Length, _data.Length - offsetSamples * channels));
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            Array.Copy(_data, offsetSamples * channels, data, 0, Math.Min(data.Length, _data.Length - offsetSamples * channels));
             return true;
         }
     }
@@ -340,7 +327,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point;
-        public float distance;
         public Collider collider;
     }
 
@@ -393,7 +379,7 @@ namespace UnityEngine
                 if (!inside && near <= far && near <= best)
                 {
                     best = near;
-                    hitInfo = new RaycastHit { point = origin + dir * near, distance = near, collider = box };
+                    hitInfo = new RaycastHit { point = origin + dir * near, collider = box };
                 }
             }
             return hitInfo.collider != null;

@@ -118,7 +118,6 @@ public struct Bounds
     public Vector3 center, size;
     public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
     public Vector3 extents => size / 2f;
-    public Vector3 min => center - extents;
     public Vector3 max => center + extents;
 }
 
@@ -166,7 +165,6 @@ public sealed class Transform : Component, IEnumerable
 
     // Setting parent keeps the world position, as in Unity.
     public Transform? parent { get => _parent; set => SetParent(value, true); }
-    public int childCount => _children.Count;
 
     public void SetParent(Transform? newParent, bool worldPositionStays)
     {

@@ -36,6 +36,13 @@ public abstract class HostTest : IDisposable
         return REPOLib.Modules.Items.Registered.Single();
     }
 
+    protected static GameObject Child(GameObject parent, string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        return go;
+    }
+
     // The registered tank spawned as the game spawns a bought item, after its Start has run.
     protected static GameObject SpawnTank(Vector3 position, Quaternion rotation)
     {
