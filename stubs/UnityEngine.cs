@@ -36,19 +36,13 @@ public class Object
 
     public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-    {
-        var copy = Instantiate(original, null);
-        var root = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
-        if (root != null)
-        {
-            root.position = position;
-            root.rotation = rotation;
-        }
-        return copy;
-    }
+    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
+        Copy(original, null, (position, rotation));
 
-    public static T Instantiate<T>(T original, Transform? parent) where T : Object
+    public static T Instantiate<T>(T original, Transform? parent) where T : Object => Copy(original, parent, null);
+
+    // The copy is placed before it wakes, so its Awake already sees where it stands.
+    private static T Copy<T>(T original, Transform? parent, (Vector3 Position, Quaternion Rotation)? pose) where T : Object
     {
         var source = original as GameObject ?? (original as Component)?.gameObject;
         if (source == null)
@@ -63,6 +57,11 @@ public class Object
         var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
         var clone = CloneTree(source, parent, map);
         clone.name = source.name + "(Clone)";
+        if (pose is { } place)
+        {
+            clone.transform.position = place.Position;
+            clone.transform.rotation = place.Rotation;
+        }
         foreach (var component in map.Values.OfType<Component>().Where(c => c is not Transform).ToList())
         {
             Remap(component, component.GetType(), map);
@@ -162,8 +161,9 @@ public class Object
         switch (obj)
         {
             case GameObject go:
-                go.transform.SetParent(null, false);
+                // Destroyed before it is detached, so that leaving an inactive parent wakes nothing.
                 Engine.Destroy(go);
+                go.transform.SetParent(null, false);
                 break;
             case Transform:
                 throw new InvalidOperationException("Can't destroy a Transform; destroy its GameObject.");
