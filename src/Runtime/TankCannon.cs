@@ -115,7 +115,7 @@ namespace TankMod.Runtime
             Vector3 end = start + dir * Range;
             bool hit = false;
             if (Physics.Raycast(start, dir, out RaycastHit rayHit, Range,
-                    SemiFunc.LayerMaskGetVisionObstruct() + LayerMask.GetMask("Enemy")))
+                    SemiFunc.LayerMaskGetVisionObstruct() | LayerMask.GetMask("Enemy")))
             {
                 end = rayHit.point;
                 hit = true;
