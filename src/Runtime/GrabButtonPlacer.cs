@@ -22,7 +22,7 @@ internal sealed class GrabButtonPlacer : MonoBehaviour
         }
 
         var cartHandle = Find("Cart Handle");
-        var runDeck = Find("Semi Grab Area");
+        var grabArea = Find("Semi Grab Area");
         // Only the first seat's grab point is moved.
         var seat = item.seats != null && item.seats.Length > 0 ? item.seats[0] : null;
         // Reference point, in order of preference: the cart handle, then the seat grab point, then
@@ -37,7 +37,7 @@ internal sealed class GrabButtonPlacer : MonoBehaviour
         var worldDelta = transform.TransformVector(localDelta);
 
         var moved = new System.Collections.Generic.List<Transform>();
-        foreach (var candidate in new[] { cartHandle, runDeck, seat?.grabPoint, seat?.grabPointVisual })
+        foreach (var candidate in new[] { cartHandle, grabArea, seat?.grabPoint, seat?.grabPointVisual })
         {
             // A prop that is already moved, or a child of one, has been carried along by its
             // parent. This only catches children listed after their parent.
