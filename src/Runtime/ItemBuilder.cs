@@ -124,11 +124,11 @@ internal static class ItemBuilder
         var physicsMaterial = ValuableBuilder.GetPhysicsMaterial(template.GetComponentInChildren<Collider>(true));
 
         // Drop the template's own grab colliders; the spec's colliders replace them.
-        foreach (var shell in go.GetComponentsInChildren<PhysGrabObjectCollider>(true))
+        foreach (var grabCollider in go.GetComponentsInChildren<PhysGrabObjectCollider>(true))
         {
             // DestroyImmediate rather than Destroy, whose removal is deferred to the end of the
             // frame, so later GetComponent calls in this build do not see these objects.
-            UnityEngine.Object.DestroyImmediate(shell.gameObject);
+            UnityEngine.Object.DestroyImmediate(grabCollider.gameObject);
         }
         ValuableBuilder.BuildColliders(spec.Colliders, go.transform, physicsMaterial);
 
