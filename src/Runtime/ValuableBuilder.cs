@@ -96,14 +96,14 @@ internal static class ValuableBuilder
             }
         }
 
-        var scene = Resources
+        var loadedPrefab = Resources
             .FindObjectsOfTypeAll<ValuableObject>()
             .Where(v => v.gameObject.scene.IsValid() == false)
             .Select(v => v.gameObject)
             .FirstOrDefault();
-        if (scene != null)
+        if (loadedPrefab != null)
         {
-            return scene;
+            return loadedPrefab;
         }
 
         // Throttles the warning to attempt 0 and every 120th attempt (120, 240, ...).
