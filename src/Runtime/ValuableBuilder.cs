@@ -279,7 +279,7 @@ internal static class ValuableBuilder
                 .Select(i => $"{shader.GetPropertyName(i)}:{shader.GetPropertyType(i)}");
             TankModPlugin.Logger.LogInfo("Template shader '" + shader.name + "' properties: " + string.Join(", ", props));
         }
-        if (_shaderLogged && !_shineLogged && material.HasProperty("_ShineColor"))
+        if (!_shineLogged && material.HasProperty("_ShineColor"))
         {
             _shineLogged = true;
             TankModPlugin.Logger.LogInfo(
