@@ -113,25 +113,25 @@ namespace TankMod.Runtime
             Vector3 start = Muzzle.position;
             Vector3 dir = Muzzle.forward;
             Vector3 end = start + dir * Range;
-            bool hit = false;
+            bool surfaceHit = false;
             if (Physics.Raycast(start, dir, out RaycastHit rayHit, Range,
                     SemiFunc.LayerMaskGetVisionObstruct() | LayerMask.GetMask("Enemy")))
             {
                 end = rayHit.point;
-                hit = true;
+                surfaceHit = true;
             }
 
             if (_grabObject != null && _grabObject.rb != null)
                 _grabObject.rb.AddForceAtPosition(-dir * RecoilImpulse, start, ForceMode.Impulse);
 
             if (SemiFunc.IsMultiplayer())
-                _view.RPC(nameof(TankShootRPC), RpcTarget.All, end, true, hit);
+                _view.RPC(nameof(TankShootRPC), RpcTarget.All, end, true, surfaceHit);
             else
-                TankShootRPC(end, true, hit);
+                TankShootRPC(end, true, surfaceHit);
         }
 
         [PunRPC]
-        public void TankShootRPC(Vector3 endPosition, bool hit, bool surfaceHit, PhotonMessageInfo info = default)
+        public void TankShootRPC(Vector3 endPosition, bool bulletHit, bool surfaceHit, PhotonMessageInfo info = default)
         {
             if (!SemiFunc.MasterOnlyRPC(info))
                 return;
@@ -145,7 +145,7 @@ namespace TankMod.Runtime
             GameObject bulletObject = Instantiate(Source.bulletPrefab, Muzzle.position, Muzzle.rotation);
             var bullet = bulletObject.GetComponent<ItemGunBullet>();
             bullet.hitPosition = endPosition;
-            bullet.bulletHit = hit;
+            bullet.bulletHit = bulletHit;
             SetField(bullet, "surfaceHit", surfaceHit);
             SetField(bullet, "surfaceImpactStrength", 0f);
             bullet.shootLineWidthCurve = Source.animationCurve;
