@@ -33,13 +33,13 @@ namespace TankMod.Runtime
                 switch (parts[0])
                 {
                     case "v":
-                        positions.Add(new Vector3(F(parts[1]), F(parts[2]), F(parts[3])));
+                        positions.Add(new Vector3(ParseFloat(parts[1]), ParseFloat(parts[2]), ParseFloat(parts[3])));
                         break;
                     case "vt":
-                        uvs.Add(new Vector2(F(parts[1]), F(parts[2])));
+                        uvs.Add(new Vector2(ParseFloat(parts[1]), ParseFloat(parts[2])));
                         break;
                     case "vn":
-                        normals.Add(new Vector3(F(parts[1]), F(parts[2]), F(parts[3])));
+                        normals.Add(new Vector3(ParseFloat(parts[1]), ParseFloat(parts[2]), ParseFloat(parts[3])));
                         break;
                     case "o":
                     case "g":
@@ -66,7 +66,7 @@ namespace TankMod.Runtime
             return group;
         }
 
-        private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+        private static float ParseFloat(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
         private static void AddFace(Group group, string[] parts, List<Vector3> positions, List<Vector2> uvs, List<Vector3> normals)
         {
